@@ -542,7 +542,7 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
                         string projectCode = backProject.CreationCode + backProject.CategoryID.ToString() + backProject.UserID.ToString();
                         string baseurl = System.Configuration.ConfigurationManager.AppSettings["WASite"];
                         string backProjectPics = String.Format("{0}/project/projectpics/{1}140x105.jpg", baseurl, projectCode);
-                        parms.Add("projectImage", "projectImage");
+                        parms.Add("projectImage", backProjectPics);
                     }
                     else
                     {

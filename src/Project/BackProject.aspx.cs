@@ -389,6 +389,7 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
                     currentUser.Balance += back.Amount.Value;
                     userDAL.Update(currentUser);
                     backDAL.Update(back);
+                    transDAL.Add(transModel);
 
                     BingoEmail email = MailServer.Instance.CreateBingoEmail("no-reply");
                     MailAddress to = new MailAddress(currentUser.Email, currentUser.NickName);

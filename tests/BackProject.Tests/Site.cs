@@ -39,7 +39,12 @@ public sealed class Site : IDisposable
             {
                 if (client.GetAsync($"http://127.0.0.1:{Port}/Account/Login.aspx").Result.IsSuccessStatusCode) break;
             }
-            catch (AggregateException) when (DateTime.Now < until) { }
+            catch (AggregateException) { }
+            if (process.HasExited || DateTime.Now > until)
+            {
+                Dispose();
+                throw new TimeoutException("start.sh did not bring the site up");
+            }
         }
         File.Copy(Db, Db + ".sample");
     }

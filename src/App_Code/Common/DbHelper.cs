@@ -50,7 +50,12 @@ namespace QuasaLia.WACommon.Utility
             return Query("SELECT * FROM \"" + typeof(T).Name + "\" WHERE " + where, args);
         }
 
-        public static List<T> ToList<T>(DataTable table) where T : new()
+        public static List<T> GetModelList<T>(string where, params object[] args) where T : new()
+        {
+            return ToList<T>(Select<T>(where, args));
+        }
+
+        private static List<T> ToList<T>(DataTable table) where T : new()
         {
             List<T> list = new List<T>();
             foreach (DataRow row in table.Rows)
@@ -71,7 +76,7 @@ namespace QuasaLia.WACommon.Utility
 
         public static T GetModel<T>(string key, object id) where T : new()
         {
-            return ToList<T>(Select<T>(key + "=@p0", id)).FirstOrDefault();
+            return GetModelList<T>(key + "=@p0", id).FirstOrDefault();
         }
 
         /// <summary>Inserts every property but the table's own generated key; returns the new row's id.</summary>

@@ -22,7 +22,7 @@ namespace QuasaLia.WADAL.Projects
 
         public List<M.ProjectReward> GetModelList(string where)
         {
-            return DbHelper.ToList<M.ProjectReward>(DbHelper.Select<M.ProjectReward>(where));
+            return DbHelper.GetModelList<M.ProjectReward>(where);
         }
     }
 
@@ -35,7 +35,7 @@ namespace QuasaLia.WADAL.Projects
 
         public List<M.ProjectBack> GetModelList(string where)
         {
-            return DbHelper.ToList<M.ProjectBack>(GetList(where).Tables[0]);
+            return DbHelper.GetModelList<M.ProjectBack>(where);
         }
 
         public DataSet GetList(string where)

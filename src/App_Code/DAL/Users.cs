@@ -37,7 +37,7 @@ namespace QuasaLia.WADAL.Users
     {
         public List<M.UserTransaction> GetModelList(string where)
         {
-            return DbHelper.ToList<M.UserTransaction>(DbHelper.Select<M.UserTransaction>(where));
+            return DbHelper.GetModelList<M.UserTransaction>(where);
         }
 
         public void Add(M.UserTransaction transaction)

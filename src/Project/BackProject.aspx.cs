@@ -121,8 +121,11 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
             ShowCurrentUserInfo();
 
             Project project = projectDAL.GetModel(ProjectID);
-            pt1.Project = project;
-            Title = project.ProjectName + "- ixlenex";
+            if (project != null)
+            {
+                pt1.Project = project;
+                Title = project.ProjectName + "- ixlenex";
+            }
         }
     }
 
@@ -229,7 +232,7 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
         {
             string projectRewardStatus = "AVAILABLE";
             int? quantity = reward.Quantity;
-            int currentBackCount = backDAL.GetList("RewardID=" + reward.RewardID).Tables[0].Rows.Count;
+            int currentBackCount = backDAL.GetList("RewardID=" + reward.RewardID).Tables[0].Select("Status='" + BackStatus.NORMAL.ToString() + "'").Length;
             if (quantity <= currentBackCount && quantity != null)
             {
                 projectRewardStatus = "NONE";
@@ -283,7 +286,13 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
             msg.MsgCategory = MessageCategory.SYSTEM.ToString();
             msg.Status = MessageStatus.NORMAL.ToString();
             msg.ProjectId = ProjectID;
-            msg.To = projectDAL.GetModel(ProjectID).UserID;
+            Project project = projectDAL.GetModel(ProjectID);
+            if (project == null)
+            {
+                this.lblErrorMessage.Text = "发送消息出错，请联系管理员。";
+                return;
+            }
+            msg.To = project.UserID;
 
             msgDAL.Add(msg);
 
@@ -344,6 +353,10 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
         }
 
         back.Amount = decimal.Parse(txtBackAmount.Text.Trim());
+        if (back.Amount <= 0)
+        {
+            throw new FormatException("支持金额必须大于0：" + back.Amount);
+        }
         back.ProjectID = this.ProjectID;
         back.RewardID = int.Parse(rewardId);
         back.Status = BackStatus.NORMAL.ToString();
@@ -361,7 +374,7 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
             if (CurrentUser.IsAuthenticated)
             {
                 ProjectBack back = backDAL.GetModel(this.BackID);
-                if (back == null || back.UserID != CurrentUser.UserId)
+                if (back == null || back.UserID != CurrentUser.UserId || back.Status != BackStatus.NORMAL.ToString())
                 {
                     this.lblErrorMessage.Text = "取消项目出错，请联系管理员。";
                     return;
@@ -569,7 +582,7 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
             else
             {
                 back = backDAL.GetModel(this.BackID);
-                if (back == null || back.UserID != CurrentUser.UserId)
+                if (back == null || back.UserID != CurrentUser.UserId || back.Status != BackStatus.NORMAL.ToString())
                 {
                     this.lblErrorMessage.Text = "支持项目出错，请联系管理员。";
                     return;

@@ -3,7 +3,7 @@ using Xunit;
 
 /// <summary>
 /// The back page's jobs, run as a browser runs them against the started site. Sample data (stubs/sample.sql):
-/// project 1 of member 1 is open, with reward 1 and reward 2 (sold out); project 2 has ended;
+/// project 1 of member 1 is open, with reward 1 and reward 2 (sold out to member 3); project 2 has ended;
 /// member 2 has never backed; member 3 backs project 1 (backing 1, reward 2, 200); member 4 has backed before.
 /// </summary>
 public class BackPageTests : IClassFixture<Site>
@@ -34,6 +34,9 @@ public class BackPageTests : IClassFixture<Site>
         Assert.Equal("/Account/Login.aspx?MainTab=UserLogin", anonymous.Location);
 
         await browser.SignIn(2);
+        Page unknown = await browser.Get("/Project/BackProject.aspx?ProjectID=abc");
+        Assert.Equal(HttpStatusCode.OK, unknown.Status);
+        Assert.Contains("alert('页面出错，请联系管理员！')", unknown.Html);
         Page page = await browser.Get("/Project/BackProject.aspx?ProjectID=1");
         Assert.Matches(@"<title>\s*太阳能台灯- ixlenex\s*</title>", page.Html);
         Assert.Contains(@"href=""ProjectDetail.aspx?ProjectID=1"">太阳能台灯", page.Html);
@@ -128,6 +131,7 @@ public class BackPageTests : IClassFixture<Site>
         Assert.Equal("您不能支持自己的项目。", (await Submit(1, "ProjectID=1", "10", "1")).Text("lblErrorMessage"));
         Assert.Equal("该项目已经结束，不能再进行支持。", (await Submit(2, "ProjectID=2", "10", "3")).Text("lblErrorMessage"));
         Assert.Equal("支持项目出错，请联系管理员。", (await Submit(2, "ProjectID=1", "", "1")).Text("lblErrorMessage"));
+        Assert.Equal("支持项目出错，请联系管理员。", (await Submit(2, "ProjectID=1", "-100", "1")).Text("lblErrorMessage"));
         Assert.Equal(before, site.Snapshot());
         Assert.Empty(site.Mails());
     }
@@ -157,6 +161,14 @@ public class BackPageTests : IClassFixture<Site>
         Assert.Contains("200 元已退回", mail);
         Assert.Contains("回报：台灯礼盒（限量一份）", mail);
         Assert.Contains("发起人的话：您已取消对太阳能台灯的支持。", mail);
+
+        string cancelled = site.Snapshot();
+        Page again = await browser.PostBack("/Project/BackProject.aspx?BackID=1", page, ("__EVENTTARGET", "lbtnCancelBack"));
+        Assert.Equal("取消项目出错，请联系管理员。", again.Text("lblErrorMessage"));
+        Page changed = await browser.PostBack("/Project/BackProject.aspx?BackID=1", page, ("txtBackAmount", "50"), ("__EVENTTARGET", "lbtSubmitBack"));
+        Assert.Equal("支持项目出错，请联系管理员。", changed.Text("lblErrorMessage"));
+        Assert.Equal(cancelled, site.Snapshot());
+        Assert.DoesNotContain("已售完", (await browser.Get("/Project/BackProject.aspx?ProjectID=1")).Html);
     }
 
     [Fact]
@@ -171,5 +183,11 @@ public class BackPageTests : IClassFixture<Site>
         Assert.Equal("", sent.Text("txtMessageContent"));
         Assert.Equal("2|1|1|台灯什么时候发货？|SYSTEM|NORMAL|小明|1",
             site.Sql("SELECT \"From\", \"To\", ProjectId, Content, MsgCategory, Status, CreatedBy, CreatedTime > '2026' FROM Message"));
+
+        Page unknown = await browser.Get("/Project/BackProject.aspx?ProjectID=abc");
+        Page refused = await browser.PostBack("/Project/BackProject.aspx?ProjectID=abc", unknown,
+            ("txtMessageContent", "还在吗？"), ("btnSendMessage", "发送"));
+        Assert.Equal("发送消息出错，请联系管理员。", refused.Text("lblErrorMessage"));
+        Assert.Equal("1", site.Sql("SELECT COUNT(*) FROM Message"));
     }
 }

@@ -171,6 +171,7 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
         catch (Exception err)
         {
             Logger.WriteErrorLog("修改支持页面出错:" + err);
+            this.Page.ClientScript.RegisterClientScriptBlock(typeof(Page), "erroralert", "<script>alert('页面出错，请联系管理员！');</script>");
         }
     }
 
@@ -201,6 +202,7 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
         catch (Exception err)
         {
             Logger.WriteErrorLog("新增支持页面出错:" + err);
+            this.Page.ClientScript.RegisterClientScriptBlock(typeof(Page), "erroralert", "<script>alert('页面出错，请联系管理员！');</script>");
         }
     }
 
@@ -489,10 +491,11 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
 
                 using (TransactionScope scope = new TransactionScope())
                 {
-                    this.BackID = backDAL.Add(back);
-
                     UserTransaction transModel = new UserTransaction();
                     SetTransaction(back, transModel);
+
+                    this.BackID = backDAL.Add(back);
+
                     transModel.TransactionID = Guid.NewGuid().ToString();
                     transDAL.Add(transModel);
 

@@ -509,7 +509,7 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
 
                     User user = userDAL.GetModel(CurrentUser.UserId);
                     // 如果账户中余额无支持时，设置为微天使
-                     bool isNotQuasaLia = user.QuasaLia;
+                    bool wasQuasaLia = user.QuasaLia;
 
                     if (!user.QuasaLia)
                     {
@@ -553,7 +553,7 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
                     parms.Add("projectName", backProject.ProjectName);
                     parms.Add("projectUserName", projectUser.NickName);
 
-                    if (isNotQuasaLia==false)
+                    if (!wasQuasaLia)
                     {
                         parms.Add("dueDate", backProject.DueDate.Value.ToString("yyyy年MM月dd日"));
                         string projectCode = backProject.CreationCode + backProject.CategoryID.ToString() + backProject.UserID.ToString();

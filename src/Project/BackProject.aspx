@@ -26,7 +26,7 @@
     <asp:Repeater ID="repeaterReward" runat="server" OnItemCommand="repeaterReward_ItemCommand">
         <ItemTemplate>
             <div>
-                <wa:GroupRadioButton ID="rbRewardIiem" runat="server" GroupName="reward"
+                <wa:GroupRadioButton ID="rbRewardItem" runat="server" GroupName="reward"
                     Text='<%# Eval("Amount") %>' Checked='<%# (bool)Eval("IsChecked") %>'
                     Enabled='<%# (string)Eval("Status") == "AVAILABLE" %>' data-reward='<%# Eval("RewardID") %>'
                     onclick="document.getElementById('hiddenSelectedRewardID').value=this.getAttribute('data-reward')" />

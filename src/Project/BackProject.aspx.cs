@@ -157,7 +157,7 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
                 txtBackAmount.Text = back.Amount.ToString();
                 this.hiddenBeforeEditBackAmount.Value = back.Amount.Value.ToString();
 
-                GroupRadioButton rewardItem = (GroupRadioButton)this.repeaterReward.Items[0].FindControl("rbRewardIiem");
+                GroupRadioButton rewardItem = (GroupRadioButton)this.repeaterReward.Items[0].FindControl("rbRewardItem");
                 rewardItem.Checked = true;
 
                 lblProjectNameForCancel.Text = project.ProjectName;

@@ -86,18 +86,18 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
             if (Request["ProjectID"] != null
                 && (Request["RewardID"]==null ||Request["RewardID"].Length<=0))
             {
-                InitAddBack(Request["ProjectID"].ToString());
+                InitAddBack(Request["ProjectID"]);
             }
             else
             {
                 if (Request["BackID"] != null)
                 {
-                    InitEditBack(Request["BackID"].ToString());
+                    InitEditBack(Request["BackID"]);
                 }
                 else if ((Request["RewardID"] != null  && Request["RewardID"].Length > 0) 
                     && (Request["ProjectID"] != null && Request["ProjectID"].Length > 0))
                 {
-                    RewardID = Request["RewardID"].ToString();
+                    RewardID = Request["RewardID"];
                     int requestProjectId;
                     int.TryParse(Request["ProjectID"], out requestProjectId);
                     List<ProjectBack> backList = backDAL.GetModelList("Status='" + BackStatus.NORMAL.ToString() + "' AND ProjectID=" + requestProjectId + " AND UserID=" + CurrentUser.UserId);
@@ -108,7 +108,7 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
                     }
                     else if (backList.Count <= 0)
                     {
-                        InitAddBack(Request["ProjectID"].ToString());
+                        InitAddBack(Request["ProjectID"]);
                     }
                     else
                     {                        
@@ -252,7 +252,7 @@ public partial class Project_BackProject : BasePage, System.Web.SessionState.IRe
             else if (RewardID.Length > 0 && reward.RewardID == int.Parse(RewardID))
             {
                 checkedRadioBox = true;
-                this.hiddenSelectedRewardID.Value = RewardID.ToString();
+                this.hiddenSelectedRewardID.Value = RewardID;
             }
 
             if (reward.RewardID != rewardId && projectRewardStatus == "NONE")
